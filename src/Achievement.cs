@@ -44,10 +44,10 @@ internal class Achievement
 
     // The description is a template whose slot is filled with the next milestone. A challenge
     // that is already complete keeps the wording of its last milestone.
-    public string Description => string.Format(Lang.Pick(DescFr, DescEn), IsChallenge ? Display(Threshold(Level)) : "");
+    public string Description => Lang.Pick(DescFr, DescEn).Replace("{t}", IsChallenge ? Display(Threshold(Level)) : "");
 
     /// Wording for one milestone, used when listing a challenge’s levels.
-    public string DescriptionAt(int level) => string.Format(Lang.Pick(DescFr, DescEn), Display(Threshold(level - 1)));
+    public string DescriptionAt(int level) => Lang.Pick(DescFr, DescEn).Replace("{t}", Display(Threshold(level - 1)));
 
     /// <summary>
     /// N0 with the invariant culture gives "1,234,567"; French swaps the commas for spaces, "1 234
@@ -81,3 +81,6 @@ internal class Achievement
         return $"{(int)(seconds / 60):00}:{(int)(seconds % 60):00}";
     }
 }
+
+/// Domaine d'un succès : la partie du jeu dont il relève.
+internal enum Domain { Core }

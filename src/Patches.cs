@@ -186,13 +186,13 @@ internal static class UpgradeWatchPatch
                 if (type == null) continue;
                 var key = (int)type.Value;
                 // A type that was never seeded reads as 0. Example: stored 1, GetGGLevel returns
-                // 2, so 2 is stored and OnUpgradeReached fires once; the next frame reads 2 again
+                // 2, so 2 is stored and OnUpgradeBought fires once; the next frame reads 2 again
                 // and fires nothing.
                 var before = Tiers.GetValueOrDefault(key);
                 var after = bundle.GetGGLevel(GgLevelBundle.TIERS[i]);
                 Tiers[key] = after;
                 if (after > before)
-                    Tracker.OnUpgradeReached(type.Value);
+                    Tracker.OnUpgradeBought(type.Value);
             }
         });
     }

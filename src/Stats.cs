@@ -47,7 +47,7 @@ internal static class Stats
         // Each catalog building gets one row, read from its "built.<id>" counter. It shows 0 if
         // that building was never placed.
         Section(ui, Lang.Pick("Bâtiments posés", "Buildings placed"),
-            Catalog.Buildings.Select(b => (Capital(Lang.Pick(b.Item4, b.Item5)), Achievement.Format(p.Get("built." + b.Item1.ToString())))).ToArray());
+            Catalog.Buildings.Select(b => (Capital(Lang.Pick(b.Item2, b.Item3)), Achievement.Format(p.Get("built." + b.Item1.ToString())))).ToArray());
     }
 
     /// <summary>

@@ -18,7 +18,7 @@ public class Profile
 
     public long Get(string key) => counters.TryGetValue(key, out long value) ? value : 0L;
 
-    public void Add(string key, long n) => counters[key] = Get(key) + n;
+    public void Add(string key, long n = 1) => counters[key] = Get(key) + n;
 
     /// Enregistre une valeur seulement si elle bat le record ; vrai si c'était un nouveau record.
     public bool Max(string key, long value)
@@ -71,7 +71,7 @@ public class GameRecord
     public string attemptId;
     public int runBlocks, runPerks, runLevel, runDiamonds;
     public double runSeconds;
-    public int lowestDifficulty = 1;
+    public int lowestDifficulty = 3;
     public bool runLeft, runRight, runExited;
     public Dictionary<string, int> buildLevels = new Dictionary<string, int>();
 }

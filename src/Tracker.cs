@@ -43,7 +43,7 @@ internal static class Tracker
     /// Sets both flags: _dirty runs Check at most every 0.5 s, and _profileDirty writes the profile
     /// at most every 10 s.
     /// </summary>
-    private static void Changed() => _dirty = _profileDirty = true;
+    internal static void Changed() => _dirty = _profileDirty = true;
 
     // ----- Capture -----
 

@@ -214,20 +214,20 @@ public class JobTests : HostTest
     [Fact]
     public void Job11_TheCheatModStopsCountingUnlessAllowed()
     {
-        try
+        // The choice is made once, after the first second; forgetting it makes the next frame choose again.
+        void Count(bool allowed)
         {
-            Plugin.CountWithModAlpha.Value = false;
+            Plugin.CountWithModAlpha.Value = allowed;
             SetStatic(typeof(Tracker), "_assisted", null);
             Frames.Run();
+        }
+        try
+        {
+            Count(false);
             Assert.True(Tracker.Assisted);
             Assert.Equal(0, Delta("blocks", () => Mine(2, 12, Game.player.driller)));
         }
-        finally
-        {
-            Plugin.CountWithModAlpha.Value = true;
-            SetStatic(typeof(Tracker), "_assisted", null);
-            Frames.Run();
-        }
+        finally { Count(true); }
         Assert.False(Tracker.Assisted);
         Assert.Equal(1, Delta("blocks", () => Mine(2, 12, Game.player.driller)));
     }

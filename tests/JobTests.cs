@@ -123,6 +123,7 @@ public class JobTests : HostTest
         Settle();
         Assert.True(Find("perf.score-2000").Unlocked);
         Assert.Equal(6, Find("core.delivered-GoldIngot").Level);
+        Assert.Equal("Deliver 5,000 ingots to the Mars Supply Drop container.", Find("core.delivered-GoldIngot").Description);
     }
 
     [Fact]

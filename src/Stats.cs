@@ -22,13 +22,13 @@ internal static class Stats
 
         // Ore total is the sum of the per-ore "mined.<id>" counters. An ore with no counter yet
         // adds 0.
-        long oresTotal = Catalog.Ores.Sum(o => p.Get("mined." + o.Item1.ToString()));
+        long oresTotal = Catalog.Ores.Sum(o => p.Get("mined." + o.type));
         Section(ui, Lang.Pick("Minage", "Mining"),
             (Lang.Pick("Blocs cassés", "Blocks broken"), Achievement.Format(p.Get("blocks"))),
             (Lang.Pick("Minerais minés", "Ores mined"), Achievement.Format(oresTotal)),
             (Lang.Pick("Record de blocs en une run", "Most blocks in a run"), Achievement.Format(p.Get("best.blocks"))),
             (Lang.Pick("Record de diamants en une run", "Most diamonds in a run"), Achievement.Format(p.Get("best.diamonds"))));
-        ui.Label(Ui.Muted(string.Join("  ·  ", Catalog.Ores.Select(o => Lang.Pick(o.Item2, o.Item3) + " " + Achievement.Format(p.Get("mined." + o.Item1.ToString()))))), -1f);
+        ui.Label(Ui.Muted(string.Join("  ·  ", Catalog.Ores.Select(o => Lang.Pick(o.fr, o.en) + " " + Achievement.Format(p.Get("mined." + o.type))))), -1f);
 
         Section(ui, Lang.Pick("Parties et runs", "Games and runs"),
             (Lang.Pick("Démos terminées", "Demos finished"), Achievement.Format(p.Get("demos"))),
@@ -47,7 +47,7 @@ internal static class Stats
         // Each catalog building gets one row, read from its "built.<id>" counter. It shows 0 if
         // that building was never placed.
         Section(ui, Lang.Pick("Bâtiments posés", "Buildings placed"),
-            Catalog.Buildings.Select(b => (Capital(Lang.Pick(b.Item2, b.Item3)), Achievement.Format(p.Get("built." + b.Item1.ToString())))).ToArray());
+            Catalog.Buildings.Select(b => (Capital(Lang.Pick(b.plFr, b.plEn)), Achievement.Format(p.Get("built." + b.type)))).ToArray());
     }
 
     /// <summary>

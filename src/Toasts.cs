@@ -11,7 +11,7 @@ internal static class Toasts
     private static readonly Queue<(Achievement achievement, int level)> Pending = new();
 
     /// <summary>Affichage en cours</summary>
-    private static (Achievement, int) _current;
+    private static (Achievement achievement, int level) _current;
     private static float _shownAt;
     private static GUIStyle _style;
     private const float Duration = 4.5f;
@@ -28,10 +28,10 @@ internal static class Toasts
     {
         // The next toast is taken when none is shown or after 4.5 s; the sound plays even when
         // toasts are hidden, so the queue still drains.
-        if (_current.Item1 == null || Time.unscaledTime - _shownAt > Duration)
+        if (_current.achievement == null || Time.unscaledTime - _shownAt > Duration)
         {
             _current = Pending.Count > 0 ? Pending.Dequeue() : default;
-            if (_current.Item1 == null) return;
+            if (_current.achievement == null) return;
             _shownAt = Time.unscaledTime;
             LanteFen.Safe.Run("Son du succès", () => AudioManager.Play("ACCEPT", AudioManager.MixerTarget.Sound, 0.35f, 1.2f));
         }
@@ -42,11 +42,11 @@ internal static class Toasts
         // alpha 0.5.
         float alpha = Mathf.Clamp01(Math.Min(age / Fade, (Duration - age) / Fade));
         _style ??= LanteFen.EvrivikGui.BoxStyle(14, TextAnchor.MiddleCenter);
-        Achievement a = _current.Item1;
+        Achievement a = _current.achievement;
         string kind = a.IsChallenge
-            ? LanteFen.Lang.Pick("DÉFI · NIVEAU " + Ui.Roman(_current.Item2), "CHALLENGE · LEVEL " + Ui.Roman(_current.Item2))
+            ? LanteFen.Lang.Pick("DÉFI · NIVEAU " + Ui.Roman(_current.level), "CHALLENGE · LEVEL " + Ui.Roman(_current.level))
             : LanteFen.Lang.Pick("SUCCÈS DÉBLOQUÉ", "ACHIEVEMENT UNLOCKED");
-        string desc = a.IsChallenge ? a.DescriptionAt(_current.Item2) : a.Description;
+        string desc = a.IsChallenge ? a.DescriptionAt(_current.level) : a.Description;
         // Centred horizontally, 70 px from the top.
         var rect = new Rect((Screen.width - Width) / 2, 70, Width, Height);
 

@@ -94,7 +94,7 @@ internal static class Tracker
             P.Max("best.score", score);
             P.Add("points", score);
             foreach (var (type, quantity) in delivered)
-                if (Catalog.Ingots.Any(i => i.Item1 == type))
+                if (Catalog.Ingots.Any(i => i.type == type))
                     P.Add("delivered." + type, quantity);
             G.tierResults++;
         }
@@ -202,7 +202,7 @@ internal static class Tracker
     public static void OnOreMined(ResourceType type, int quantity)
     {
         // Only ores listed in the catalog are counted.
-        if (!Counting || !Catalog.Ores.Any(o => o.Item1 == type)) return;
+        if (!Counting || !Catalog.Ores.Any(o => o.type == type)) return;
         P.Add("mined." + type, quantity);
         if (type == ResourceType.Diamond)
         {
@@ -215,7 +215,7 @@ internal static class Tracker
     /// <summary>Bâtiment posé</summary>
     public static void OnBuildPlaced(BuildType type)
     {
-        if (!Counting || !Catalog.Buildings.Any(b => b.Item1 == type)) return;
+        if (!Counting || !Catalog.Buildings.Any(b => b.type == type)) return;
         P.Add("built." + type);
         G.builds++;
         if (type == BuildType.Furnace) G.furnaces++;
@@ -370,8 +370,8 @@ internal static class Tracker
         GameRecord g = G;
         foreach (var m in Mods.BuildUpgrades)
         {
-            if (!Mods.Installed(m.Item1)) continue;
-            string file = LanteFen.SaveSlotApi.PathOf("buildupgrade_" + m.Item2 + ".json");
+            if (!Mods.Installed(m.guid)) continue;
+            string file = LanteFen.SaveSlotApi.PathOf("buildupgrade_" + m.type + ".json");
             int levels = 0, best = 0;
             try
             {
@@ -392,15 +392,15 @@ internal static class Tracker
 
             // The catch above skips a locked or unreadable file, leaving the stored level
             // unchanged until the next read.
-            string type = m.Item2.ToString();
+            string type = m.type.ToString();
             int before = g.buildLevels.TryGetValue(type, out int b2) ? b2 : 0;
             // Only gains are counted, e.g. 3 to 5 adds 2; a drop just resets the baseline on the
             // next line.
             if (levels > before) { P.Add("buildupgrades", levels - before); Changed(); }
             g.buildLevels[type] = levels;
             // A level of 4 or more on any entry gives the gold mark for that building.
-            if (best >= 4 && P.Get("buildupgrade.gold." + m.Item2) == 0)
-            { P.counters["buildupgrade.gold." + m.Item2] = 1; Changed(); }
+            if (best >= 4 && P.Get("buildupgrade.gold." + m.type) == 0)
+            { P.counters["buildupgrade.gold." + m.type] = 1; Changed(); }
         }
     }
 

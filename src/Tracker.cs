@@ -160,7 +160,7 @@ internal static class Tracker
         if (g.upgrades == 0) Unlock("demo.nocomputer");
 
         // ----- Mods : speedrun -----
-        if (Mods.Installed("evrivik.speedrun"))
+        if (Mods.Installed(Mods.Speedrun))
         {
             if (!g.modded) Unlock("speedrun.vanilla");
             if (!g.modded && flawless) Unlock("speedrun.vanillaflawless");
@@ -173,7 +173,7 @@ internal static class Tracker
 
         // ----- Mods : difficulté / hardcore -----
         if (Mods.HardcoreGame) { Unlock("hardcore.win"); if (flawless) Unlock("hardcore.flawless"); }
-        if (Mods.Installed("evrivik.difficulty"))
+        if (Mods.Installed(Mods.Difficulty))
         {
             // lowestDifficulty indexes Difficulties, where 2 is "Difficile" and 3 is "Expert"; it
             // is the lowest over the whole game, so one easier moment loses these.
@@ -407,7 +407,7 @@ internal static class Tracker
     /// <summary>Lit le mode et les mutateurs du mod speedrun</summary>
     private static void ReadSpeedrunState(GameRecord g)
     {
-        if (!Mods.Installed("evrivik.speedrun")) return;
+        if (!Mods.Installed(Mods.Speedrun)) return;
         SpeedrunState state = Store.Read<SpeedrunState>(LanteFen.SaveSlotApi.PathOf("speedrun.json"));
         if (state == null) return;
         g.mode = state.saveMode;

@@ -103,12 +103,12 @@ internal static class RunResultsPatch
             var firstCompletion = !__state.Completed && p.HasCompletedDemo;
             // Passing from tier 2 or below to tier 3 or above also counts as
             // completion.
-            var cover = __state.Tier <= 2 && currentTier >= 3;
+            var reachedTier3 = __state.Tier <= 2 && currentTier >= 3;
             // The tracker gets the converted total, the container contents and tier from before
             // the conversion, the current tier and the combined completion flag.
             Tracker.OnRunResults(__instance._convertedTotal,
                 __state.Delivered, __state.Tier, currentTier,
-                firstCompletion || cover);
+                firstCompletion || reachedTier3);
         });
     }
 }
@@ -146,9 +146,9 @@ internal static class UpgradeWatchPatch
     /// Last level seen for each upgrade type, keyed by the enum's int value. It is cleared whenever
     /// the ComputerManager instance changes.
     /// </summary>
-    private static readonly Dictionary<int, int> Tiers = [];
+    private static readonly Dictionary<int, int> Levels = [];
     /// <summary>
-    /// Pointer of the ComputerManager that the Tiers baseline belongs to. It is compared with the
+    /// Pointer of the ComputerManager that the Levels baseline belongs to. It is compared with the
     /// current instance on every frame.
     /// </summary>
     private static nint _instance;
@@ -165,15 +165,15 @@ internal static class UpgradeWatchPatch
             {
                 // Each threshold type is seeded at 0 for a new instance, so a level already above
                 // 0 on its first frame counts as reached.
-                Tiers.Clear();
+                Levels.Clear();
                 _instance = instance;
                 if (thresholds != null)
                     for (var i = 0; i < thresholds.Count; i++)
-                        Tiers[(int)thresholds[i].upgradeType] = 0;
+                        Levels[(int)thresholds[i].upgradeType] = 0;
             }
 
             var bundle = __instance._ggLevelBundle;
-            for (byte i = 0; i < GgLevelBundle.TIERS.Length; i++)
+            for (var i = 0; i < GgLevelBundle.TIERS.Length; i++)
             {
                 // Only the DrillSpeed and MarsBuilder names in TIERS map to an UpgradeType; every
                 // other name is skipped.
@@ -188,9 +188,9 @@ internal static class UpgradeWatchPatch
                 // A type that was never seeded reads as 0. Example: stored 1, GetGGLevel returns
                 // 2, so 2 is stored and OnUpgradeBought fires once; the next frame reads 2 again
                 // and fires nothing.
-                var before = Tiers.GetValueOrDefault(key);
+                var before = Levels.GetValueOrDefault(key);
                 var after = bundle.GetGGLevel(GgLevelBundle.TIERS[i]);
-                Tiers[key] = after;
+                Levels[key] = after;
                 if (after > before)
                     Tracker.OnUpgradeBought(type.Value);
             }

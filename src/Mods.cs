@@ -79,7 +79,7 @@ internal static class Mods
             catch (Exception e)
             {
                 // A plugin that fails is logged and skipped, so the others are still read.
-                Plugin.Logger!.LogWarning($"{info.Metadata.GUID} : lecture impossible ({e.Message})");
+                Plugin.Logger.LogWarning($"{info.Metadata.GUID} : lecture impossible ({e.Message})");
             }
         }
         return list;

@@ -8,7 +8,7 @@ namespace ValleVia;
 
 /// Progression des succès : débloqués et compteurs du profil (persistants), partie en cours (un
 /// fichier par emplacement de sauvegarde).
-[global::System.Serializable]
+[Serializable]
 public class Profile
 {
     public Dictionary<string, string> unlocked = new Dictionary<string, string>();
@@ -56,7 +56,7 @@ public class Profile
     public bool InSet(string key, string value) => sets.TryGetValue(key, out List<string> list) && list.Contains(value);
 }
 
-[global::System.Serializable]
+[Serializable]
 public class GameRecord
 {
     public bool valid;

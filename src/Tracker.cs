@@ -393,7 +393,7 @@ internal static class Tracker
             // The catch above skips a locked or unreadable file, leaving the stored level
             // unchanged until the next read.
             string type = m.type.ToString();
-            int before = g.buildLevels.TryGetValue(type, out int b2) ? b2 : 0;
+            int before = g.buildLevels.GetValueOrDefault(type);
             // Only gains are counted, e.g. 3 to 5 adds 2; a drop just resets the baseline on the
             // next line.
             if (levels > before) { P.Add("buildupgrades", levels - before); Changed(); }
